@@ -107,3 +107,17 @@ public sealed class QueryResult
         Rows = rows;
     }
 }
+
+/// <summary>
+/// One page of a run: Page is zero-based; HasMore tells whether a further page exists, and
+/// NumberOfRecordsUpdated counts the rows a non-read statement changed.
+/// </summary>
+public sealed class QueryPage
+{
+    public required QueryResult Result { get; init; }
+    public int Page { get; init; }
+    public int PageSize { get; init; }
+    public bool HasMore { get; init; }
+    public bool IsPaginated { get; init; }
+    public long NumberOfRecordsUpdated { get; init; }
+}
