@@ -63,14 +63,15 @@ catch (RdsDataException ex)
     return 1;
 }
 
-// Prints every page of a read statement, or the rows a statement changed; returns the row count.
+// Prints every page of the rows a statement returns, or the rows it changed where it returns none;
+// returns the row count.
 static async Task<int> RunAsync(RdsDataService service, string sql)
 {
     int rows = 0;
     for (int page = 0; ; page++)
     {
         var result = await service.ExecuteAsync(sql, page, 100);
-        if (!result.IsPaginated)
+        if (!result.IsPaginated && result.Result.Columns.Count == 0)
         {
             Console.WriteLine($"{result.NumberOfRecordsUpdated} row(s) changed");
             return (int)result.NumberOfRecordsUpdated;

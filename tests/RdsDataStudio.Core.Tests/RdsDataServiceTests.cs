@@ -51,6 +51,7 @@ public sealed class RdsDataServiceTests : IClassFixture<TestDatabase>
         var insert = await service.ExecuteAsync("INSERT INTO job6 VALUES (1), (2);", 3, 10);
         Assert.Equal((false, false, 2L), (insert.IsPaginated, insert.HasMore, insert.NumberOfRecordsUpdated));
         Assert.Equal(new[] { "2" }, Texts(await service.ExecuteAsync("SELECT count(*) FROM job6", 0, 10)));
+        Assert.Equal(new[] { "on" }, Texts(await service.ExecuteAsync("SHOW standard_conforming_strings;", 0, 10)));
 
         var page = await service.ExecuteAsync(
             "SELECT true AS b, 42 AS i, 1.5::float8 AS d, 'x' AS s, NULL AS n, '\\x0102'::bytea AS blob, ARRAY[1, 2] AS arr, 1.50::numeric AS num", 0, 10);

@@ -235,7 +235,7 @@ public sealed class RdsDataService : IDisposable
     public static bool IsReadQuery(string statement)
     {
         var s = statement.TrimStart().ToLowerInvariant();
-        return s.StartsWith("select") || s.StartsWith("with") || s.StartsWith("values") || s.StartsWith("table") || s.StartsWith("show");
+        return s.StartsWith("select") || s.StartsWith("with") || s.StartsWith("values") || s.StartsWith("table");
     }
 
     // ── Result mapping ───────────────────────────────────────────
