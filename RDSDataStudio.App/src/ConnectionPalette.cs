@@ -1,6 +1,6 @@
-using global::System;
-using global::System.Collections.Generic;
-using global::Windows.UI;
+using System;
+using System.Collections.Generic;
+using Windows.UI;
 using Microsoft.UI.Xaml.Media;
 
 namespace RDSDataStudio.App;

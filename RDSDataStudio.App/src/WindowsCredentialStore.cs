@@ -1,8 +1,8 @@
-using global::System;
-using global::System.IO;
-using global::System.Security.Cryptography;
-using global::System.Text;
-using global::System.Text.Json;
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using RdsDataStudio.Core.Models;
 
 namespace RDSDataStudio.App;
